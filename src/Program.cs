@@ -21,8 +21,9 @@ namespace Manager_Fix
         static void Main(string[] Arguments)
         {
             // Height 32766 is just under Int16.MaxValue, the limit SetBufferSize accepts, giving
-            // the longest scrollback for the log.
-            Console.SetBufferSize(Console.BufferWidth, 32766);
+            // the longest scrollback for the log. Mono's terminal driver does not implement it.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                Console.SetBufferSize(Console.BufferWidth, 32766);
             Console.Title = Properties.Settings.Default.Name;
             Writer = new ConsoleWriter();
             // FileSystem logs through Writer, so Writer must exist first.
