@@ -14,6 +14,9 @@ namespace Manager_Fix
     /// </summary>
     class ConsoleWriter
     {
+        // Relays log from several threads, so a colour and its line are written together.
+        private Object Lock = new Object();
+
         /// <summary>
         /// Message is a composite format string, so literal braces in it must be doubled or
         /// String.Format throws.
@@ -26,22 +29,28 @@ namespace Manager_Fix
             // || 14:07] (Info) text".
             String Final = String.Format("[{0}] ({1}) {2}", DateTime.Now.ToString("dd:MM || HH:mm"), Name, Output);
             ConsoleColor Color = WriteColor(Type);
-            Console.ForegroundColor = Color;
-            Console.WriteLine(Final);
+            lock (Lock)
+            {
+                Console.ForegroundColor = Color;
+                Console.WriteLine(Final);
 
-            if (NewLine)
-                Console.WriteLine();
+                if (NewLine)
+                    Console.WriteLine();
+            }
         }
 
         public void WriteBlank(bool NewLine, string Message, params object[] Arguments)
         {
             String Output = String.Format(Message, Arguments);
             String Final = String.Format("[{0}] {1}", DateTime.Now.ToString("dd:MM || HH:mm"), Output);
-            Console.ForegroundColor = ConsoleColor.DarkCyan;
-            Console.WriteLine(Final);
+            lock (Lock)
+            {
+                Console.ForegroundColor = ConsoleColor.DarkCyan;
+                Console.WriteLine(Final);
 
-            if (NewLine)
-                Console.WriteLine();
+                if (NewLine)
+                    Console.WriteLine();
+            }
         }
 
         private ConsoleColor WriteColor(WriteType Type)

@@ -15,6 +15,7 @@ namespace Manager_Fix.Networking
 
         private Socket ServerSocket;
         private Byte[] ServerBuffer;
+        private IAsyncResult ConnectResult;
 
         private IPEndPoint ClientEndPoint;
         private HandleClient ClientSocket;
@@ -43,7 +44,7 @@ namespace Manager_Fix.Networking
                 IPAddress ServerIP = IPAddress.Parse(Program.ConnectIP);
                 IPEndPoint ServerEndPoint = new IPEndPoint(ServerIP, ConnectPort);
                 ServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                ServerSocket.BeginConnect(ServerEndPoint, new AsyncCallback(Connected), ServerSocket);
+                ConnectResult = ServerSocket.BeginConnect(ServerEndPoint, new AsyncCallback(Connected), ServerSocket);
             }
             catch (Exception ex)
             {
@@ -117,7 +118,9 @@ namespace Manager_Fix.Networking
         {
             try
             {
-                ServerSocket.Disconnect(false);
+                // Disconnect throws on a socket whose connect failed, which would skip Close.
+                if (ServerSocket.Connected)
+                    ServerSocket.Disconnect(false);
                 ServerSocket.Close();
 
                 if (ClientSocket != null)
@@ -138,12 +141,15 @@ namespace Manager_Fix.Networking
         {
             try
             {
+                // A client may send before the connect completes, so the send waits for it.
+                ConnectResult.AsyncWaitHandle.WaitOne();
                 ServerSocket.Send(Buffer);
             }
             catch (Exception ex)
             {
-                // A send failure is only logged and IsConnected is left unchanged.
+                // A send failure is logged and ends this side like any other failure.
                 Program.Writer.WriteLine(WriteType.Error, true, ex.Message);
+                DisconnectWithException(ex.Message);
             }
         }
     }
