@@ -7,7 +7,7 @@ namespace Manager_Fix
 {
     class Program
     {
-        public static FileSystem System;
+        public static FileSystem FileSystem;
         public static ConsoleWriter Writer;
 
         public static String Database_Name;
@@ -27,22 +27,22 @@ namespace Manager_Fix
             Console.Title = Properties.Settings.Default.Name;
             Writer = new ConsoleWriter();
             // FileSystem logs through Writer, so Writer must exist first.
-            System = new FileSystem();
+            FileSystem = new FileSystem();
 
             // Every key read here must be in the config. A missing key or a non-numeric number
             // throws and ends startup.
-            Database_Name = System.Settings["Database_Name"];
-            Account_Database = System.Settings["Account_Database"];
-            ConnectIP = System.Settings["Connect_IP"];
-            BindIP = System.Settings["Bind_IP"];
+            Database_Name = FileSystem.Settings["Database_Name"];
+            Account_Database = FileSystem.Settings["Account_Database"];
+            ConnectIP = FileSystem.Settings["Connect_IP"];
+            BindIP = FileSystem.Settings["Bind_IP"];
             // Largest number of bytes taken by a single read on either side of a relay.
-            Byte_Size = Convert.ToInt32(System.Settings["Byte_Size"]);
-            IPLastTime = Convert.ToInt32(System.Settings["IP_Last_Time"]);
+            Byte_Size = Convert.ToInt32(FileSystem.Settings["Byte_Size"]);
+            IPLastTime = Convert.ToInt32(FileSystem.Settings["IP_Last_Time"]);
 
             Listener Handle = new Listener();
             Handle.Name = "Manager";
-            Handle.BindPort = Convert.ToInt32(System.Settings["Manager_Bind_Port"]);
-            Handle.ConnectPort = Convert.ToInt32(System.Settings["Manager_Connect_Port"]);
+            Handle.BindPort = Convert.ToInt32(FileSystem.Settings["Manager_Bind_Port"]);
+            Handle.ConnectPort = Convert.ToInt32(FileSystem.Settings["Manager_Connect_Port"]);
             Handle.Start();
 
             // All networking runs on thread-pool callbacks, so the process lives until Enter is
@@ -55,13 +55,12 @@ namespace Manager_Fix
         /// </summary>
         public static String BytesToHex(Byte[] Buffer)
         {
-            String Data = String.Empty;
-            StringBuilder Builder = new StringBuilder(Data);
+            StringBuilder Builder = new StringBuilder();
 
-            foreach (Byte Bit in Buffer)
-                Builder.AppendFormat("{0:X2} ", Bit);
+            foreach (Byte Value in Buffer)
+                Builder.AppendFormat("{0:X2} ", Value);
 
-            return Convert.ToString(Builder);
+            return Builder.ToString();
         }
     }
 }
