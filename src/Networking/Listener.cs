@@ -48,7 +48,7 @@ namespace Manager_Fix.Networking
                 ListenSocket.BeginAccept(new AsyncCallback(NewClient), ListenSocket);
                 Socket ClientSocket = ListenSocket.EndAccept(Result);
                 // The client is not stored; its own pending receive keeps it running.
-                HandleClient Client = new HandleClient(Name, ConnectPort, ClientSocket);
+                new HandleClient(Name, ConnectPort, ClientSocket);
             }
             catch (Exception ex)
             {
