@@ -17,7 +17,7 @@ namespace Manager_Fix.Networking
         private Socket ClientSocket;
         private Byte[] ClientBuffer;
 
-        private HandleServer ServerSocket;
+        private HandleServer Server;
 
         public Boolean IsConnected = true;
         private Int32 PacketCount = 0;
@@ -30,7 +30,7 @@ namespace Manager_Fix.Networking
             ClientEndPoint = (IPEndPoint)HandleSocket.RemoteEndPoint;
             // HandleServer.IsConnected starts true, so the server side reads as connected before
             // its asynchronous connect completes.
-            ServerSocket = new HandleServer(Name, ConnectPort, ClientEndPoint, this);
+            Server = new HandleServer(Name, ConnectPort, ClientEndPoint, this);
             Program.Writer.WriteBlank(true, "({0}) Has Connected -> {1}, Remote Port -> {2}", ClientEndPoint.Address, Name, ClientEndPoint.Port);
             Receive();
         }
@@ -91,9 +91,9 @@ namespace Manager_Fix.Networking
 
                 // A zero-length read means the client closed. The client is also dropped once the
                 // server side has marked itself disconnected.
-                if (Length != 0 && ServerSocket.IsConnected)
+                if (Length != 0 && Server.IsConnected)
                 {
-                    ServerSocket.Send(ClientBuffer, Length);
+                    Server.Send(ClientBuffer, Length);
                     Receive();
                 }
                 else
@@ -128,7 +128,7 @@ namespace Manager_Fix.Networking
             }
         }
 
-        private void DisconnectWithException(String Exception)
+        private void DisconnectWithException(String Message)
         {
             IsConnected = false;
             Close();

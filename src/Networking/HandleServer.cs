@@ -18,7 +18,7 @@ namespace Manager_Fix.Networking
         private IAsyncResult ConnectResult;
 
         private IPEndPoint ClientEndPoint;
-        private HandleClient ClientSocket;
+        private HandleClient Client;
 
         /// <summary>
         /// Set false on any failure or when the manager closes. HandleClient checks it before each
@@ -26,12 +26,12 @@ namespace Manager_Fix.Networking
         /// </summary>
         public Boolean IsConnected = true;
 
-        public HandleServer(String HandleName, Int32 HandleConnectPort, IPEndPoint HandleEndPoint, HandleClient HandleSocket)
+        public HandleServer(String HandleName, Int32 HandleConnectPort, IPEndPoint HandleEndPoint, HandleClient HandleClient)
         {
             Name = HandleName;
             ConnectPort = HandleConnectPort;
             ClientEndPoint = HandleEndPoint;
-            ClientSocket = HandleSocket;
+            Client = HandleClient;
             Connect();
         }
 
@@ -90,9 +90,9 @@ namespace Manager_Fix.Networking
 
                 // A zero-length read means the manager closed. The client side is then closed as
                 // well, ending both halves.
-                if (Length != 0 && ClientSocket.IsConnected)
+                if (Length != 0 && Client.IsConnected)
                 {
-                    ClientSocket.Send(ServerBuffer, Length);
+                    Client.Send(ServerBuffer, Length);
                     Receive();
                 }
                 else
@@ -101,7 +101,7 @@ namespace Manager_Fix.Networking
                     // The order is Name, then the client address, which is the reverse of
                     // HandleClient's message.
                     Program.Writer.WriteBlank(true, "({0}) Has Disconnected -> {1}", Name, ClientEndPoint.Address);
-                    ClientSocket.Close();
+                    Client.Close();
                     Close();
                 }
                     
@@ -123,7 +123,7 @@ namespace Manager_Fix.Networking
                     ServerSocket.Disconnect(false);
                 ServerSocket.Close();
 
-                if (ClientSocket != null)
+                if (Client != null)
                     ServerSocket.Dispose();
             }
             catch
@@ -131,7 +131,7 @@ namespace Manager_Fix.Networking
             }
         }
 
-        private void DisconnectWithException(String Exception)
+        private void DisconnectWithException(String Message)
         {
             IsConnected = false;
             Close();
