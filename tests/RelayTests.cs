@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Manager_Fix.Tests
 {
-    public class JobTests
+    public class RelayTests
     {
         private StringWriter Log;
 
